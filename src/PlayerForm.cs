@@ -225,9 +225,9 @@ namespace Torsalix {
         private void ApplyTheme(PlayerTheme theme) {
             settings.Theme = theme; Skin.ApplyTheme(theme);
             BackColor = Skin.Shade(71, 72, 66);
-            list.BackColor = theme == PlayerTheme.Default ? Color.FromArgb(92, 93, 89) : Skin.ListBackground(false, false); list.ForeColor = Skin.Accent;
-            filter.BackColor = theme == PlayerTheme.Default ? SystemColors.Window : Skin.ColumnBackground;
-            filter.ForeColor = theme == PlayerTheme.Default ? SystemColors.WindowText : Skin.ColumnText;
+            list.BackColor = theme == PlayerTheme.Gray ? Color.FromArgb(92, 93, 89) : Skin.ListBackground(false, false); list.ForeColor = Skin.Accent;
+            filter.BackColor = theme == PlayerTheme.Gray ? SystemColors.Window : Skin.ColumnBackground;
+            filter.ForeColor = theme == PlayerTheme.Gray ? SystemColors.WindowText : Skin.ColumnText;
             if (stationSearch != null) stationSearch.ApplyTheme();
             Invalidate(true);
         }
@@ -790,6 +790,8 @@ namespace Torsalix {
             } finally {
                 audioCommands.Release();
                 allowClose = true;
+                // Mono ignores Close on a disabled form.
+                Enabled = true;
                 Close();
             }
         }

@@ -170,7 +170,7 @@ namespace Torsalix
         public static void ApplyTheme(PlayerTheme theme) { Theme = theme; }
         public static Color Accent { get { return Theme == PlayerTheme.Purple ? Color.FromArgb(255, 102, 102) : Theme == PlayerTheme.Blue ? Color.White : Color.FromArgb(70, 224, 50); } }
         public static Color SelectedText { get { return Theme == PlayerTheme.Purple ? Color.FromArgb(255, 128, 128) : Theme == PlayerTheme.Blue ? Color.White : Color.FromArgb(146, 255, 112); } }
-        public static Color StatusText { get { return Theme == PlayerTheme.Classic ? Color.FromArgb(230, 65, 46) : Accent; } }
+        public static Color StatusText { get { return Theme == PlayerTheme.Gray ? Color.FromArgb(230, 65, 46) : Accent; } }
         public static Color ColumnBackground { get { return Theme == PlayerTheme.Purple ? Color.FromArgb(232, 218, 242) : Theme == PlayerTheme.Blue ? Color.FromArgb(216, 232, 246) : Color.WhiteSmoke; } }
         public static Color ColumnText { get { return Theme == PlayerTheme.Purple ? Color.FromArgb(47, 25, 62) : Theme == PlayerTheme.Blue ? Color.FromArgb(20, 36, 57) : Color.Black; } }
         public static Color ListBackground(bool selected, bool alternate)
@@ -181,12 +181,12 @@ namespace Torsalix
         }
         public static Color Shade(int r, int g, int b) { return Shade(Color.FromArgb(r, g, b)); }
         /// <summary>
-        /// Classic returns colours unchanged. The other themes keep only the luminance and map it
+        /// Gray returns colours unchanged. The other themes keep only the luminance and map it
         /// onto the theme's mid colour.
         /// </summary>
         public static Color Shade(Color color)
         {
-            if (Theme == PlayerTheme.Classic) return color;
+            if (Theme == PlayerTheme.Gray) return color;
             // Luma weights 0.299/0.587/0.114. For example, Shade(160,160,151) gives a luminance of
             // about 159.
             double light = color.R * 0.299 + color.G * 0.587 + color.B * 0.114;
@@ -322,7 +322,7 @@ namespace Torsalix
             int knobY = Math.Max(1, (int)Math.Round(3 * unit));
             Skin.Metal(g, new Rectangle(knobX, knobY, 11, Height - knobY * 2), false);
             using (var pen = new Pen(Skin.Shade(Color.Silver))) g.DrawLine(pen, knobX + 4, knobY + 5, knobX + 4, Height - knobY - 6);
-            if (Focused) using (var pen = new Pen(Skin.Theme == PlayerTheme.Classic ? Color.OliveDrab : Skin.Accent)) g.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
+            if (Focused) using (var pen = new Pen(Skin.Theme == PlayerTheme.Gray ? Color.OliveDrab : Skin.Accent)) g.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
         }
     }
 }
