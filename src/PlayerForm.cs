@@ -686,6 +686,8 @@ namespace Torsalix {
             if (keyData == (Keys.Alt | Keys.Left)) { Step(-1); return true; }
             if (keyData == Keys.M) { ToggleMute(); return true; }
             if (keyData == Keys.S) { StopPlayback(); return true; }
+            // Where no window manager turns Alt+F4 into a close (Mono under Xvfb), the form does.
+            if (keyData == (Keys.Alt | Keys.F4)) { Close(); return true; }
             // Escape only collapses the full view and never expands it.
             if (keyData == Keys.Escape && !settings.Compact) { ToggleMode(); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
@@ -753,7 +755,9 @@ namespace Torsalix {
             // restarted.
             foreach (int value in new[] { 600, 1200, 3000 }) { int captured = value; ToolStripMenuItem item = new ToolStripMenuItem(value + " ms") { Checked = settings.Cache == value }; item.Click += (s, e) => { settings.Cache = captured; if (desiredPlaying && current != null) StartStation(current); }; cache.DropDownItems.Add(item); }
             menu.Items.Add(cache); menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add("Φάκελος εφαρμογής", null, (s, e) => Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }));
+            // Like the website, a folder that can't be opened (Mono has no shell to open it with)
+            // gets a message instead of ending the player.
+            menu.Items.Add("Φάκελος εφαρμογής", null, (s, e) => { try { Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "Δεν ήταν δυνατό να ανοίξει ο φάκελος της εφαρμογής.\r\n\r\n" + ex.Message, "Torsalix", MessageBoxButtons.OK, MessageBoxIcon.Information); } });
             menu.Items.Add("Σχετικά με το Torsalix", null, (s, e) => MessageBox.Show(this, "Torsalix 1.3 · Portable\r\n\r\n" + stations.Count + " αγαπημένοι σταθμοί · minimal / maximum\r\nC# / .NET Framework · LibVLC 3.0.24\r\nΠραγματικός αναλυτής φάσματος του ήχου.\r\n\r\nΔιπλό κλικ / Enter: αναπαραγωγή σταθμού\r\nSpace: αναπαραγωγή / παύση\r\nF2 ή Ctrl + Tab: minimal / maximum\r\nAlt + ← / →: προηγούμενος / επόμενος\r\nM: σίγαση · S: διακοπή\r\n\r\nΟι ρυθμίσεις σώζονται δίπλα στο πρόγραμμα.\r\nΚλικ στο TORSALIX / Ctrl + F: αναζήτηση σταθμών.\r\nΚατάλογος: Radio Browser (api.radio-browser.info)\r\nΟι νέοι σταθμοί αποθηκεύονται στο Favorites.xml.", "Torsalix", MessageBoxButtons.OK, MessageBoxIcon.Information));
             menu.Show(buttons["settings"], new Point(0, buttons["settings"].Height));
         }

@@ -33,12 +33,16 @@ namespace Torsalix
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 using (Mutex single = new Mutex(false, @"Local\Torsalix.Portable.1"))
+                // Mono keeps a named mutex inside its own process, so there a lock on a file beside
+                // the exe, which ends with the process, tells a second copy too.
+                using (FileStream monoLock = Type.GetType("Mono.Runtime") != null ? new FileStream(Path.Combine(root, "Torsalix.lock"), FileMode.OpenOrCreate) : null)
                 {
                     bool owned = false;
                     // AbandonedMutexException means a previous copy exited without releasing the
                     // mutex; ownership passes to this call, so it counts as owned.
                     try { owned = single.WaitOne(0); }
                     catch (AbandonedMutexException) { owned = true; }
+                    if (owned && monoLock != null) try { monoLock.Lock(0, 1); } catch (IOException) { owned = false; }
                     if (!owned) { MessageBox.Show("Το Torsalix είναι ήδη ανοιχτό.", "Torsalix"); return 0; }
                     // interfaceOpened only turns true once the form has been shown, which lets the
                     // error message tell a startup failure from a later one.
