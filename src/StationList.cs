@@ -36,8 +36,6 @@ namespace Torsalix
                 TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
 
-        protected override void OnDrawItem(DrawListViewItemEventArgs e) { }
-
         protected override void OnDrawSubItem(DrawListViewSubItemEventArgs e)
         {
             bool selected = e.Item.Selected;
