@@ -20,6 +20,12 @@ namespace Torsalix.Tests
             return (int)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
         }
 
+        /// <summary>Calls a non-public instance method, such as a control's On… event raiser.</summary>
+        public static object Call(object target, string name, params object[] args)
+        {
+            return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
         public static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "torsalix-" + Guid.NewGuid().ToString("N"));

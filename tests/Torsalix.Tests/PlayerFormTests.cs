@@ -25,11 +25,6 @@ namespace Torsalix.Tests
             return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
-        private static void Call(object target, string name, params object[] args)
-        {
-            target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-        }
-
         private string Source(string title) { return wav.Address + "/" + title.Replace(' ', '-') + ".wav"; }
 
         /// <summary>Each station is "title|country|genre", served by the test's server.</summary>
@@ -96,7 +91,7 @@ namespace Torsalix.Tests
             Assert.Equal(Source("Beta"), List.PlayingSource);
 
             // Nothing listens on a fresh port.
-            Call(form, "StartStation", new Station { Title = "Dead", Source = "http://127.0.0.1:" + Helpers.FreePort() + "/dead.wav" });
+            Helpers.Call(form, "StartStation", new Station { Title = "Dead", Source = "http://127.0.0.1:" + Helpers.FreePort() + "/dead.wav" });
             Assert.True(Helpers.Pump(() => Message == "Ο σταθμός δεν ανταποκρίνεται", 30000));
             Assert.Equal("", List.PlayingSource);
         }
@@ -138,7 +133,7 @@ namespace Torsalix.Tests
             Assert.True(Live("Alpha"));
             float full = Level;
             var volume = Get<VolumeControl>(form, "volume");
-            for (int i = 0; i < 16; i++) Call(volume, "OnKeyDown", new KeyEventArgs(Keys.Left));
+            for (int i = 0; i < 16; i++) Helpers.Call(volume, "OnKeyDown", new KeyEventArgs(Keys.Left));
             Assert.Equal(20, Settings.Volume);
             Assert.True(Helpers.Pump(() => Level > 0 && Level < full * 0.3f));
             Click("mute");
@@ -162,7 +157,7 @@ namespace Torsalix.Tests
             filter.SelectedIndex = 4;
             Assert.Equal(new[] { "Bravo 80s" }, Rows);
             filter.SelectedIndex = 0;
-            Action<int> header = column => Call(List, "OnColumnClick", new ColumnClickEventArgs(column));
+            Action<int> header = column => Helpers.Call(List, "OnColumnClick", new ColumnClickEventArgs(column));
             header(0);
             Assert.Equal(new[] { "Alpha", "Bravo 80s", "Charlie", "Delta Rock" }, Rows);
             header(0);
@@ -185,7 +180,7 @@ namespace Torsalix.Tests
             Assert.Equal(bottom, form.Bottom);
 
             // Escape collapses the full view and leaves the compact one alone.
-            Func<bool> escape = () => (bool)typeof(PlayerForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new Message(), Keys.Escape });
+            Func<bool> escape = () => (bool)Helpers.Call(form, "ProcessCmdKey", new Message(), Keys.Escape);
             Assert.True(escape());
             Assert.False(List.Visible);
             Assert.False(escape());
@@ -222,7 +217,7 @@ namespace Torsalix.Tests
         {
             Open(new Preferences(), "Alpha", "Beta", "Gamma");
             List.Items[1].Selected = true;
-            Call(List, "OnKeyDown", new KeyEventArgs(Keys.Apps));
+            Helpers.Call(List, "OnKeyDown", new KeyEventArgs(Keys.Apps));
             var menu = Get<ContextMenuStrip>(form, "stationMenu");
             menu.Items[0].PerformClick();
             menu.Close();

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Xml.Linq;
 using Xunit;
 
 namespace Torsalix.Tests
@@ -64,11 +62,6 @@ namespace Torsalix.Tests
             return panel.Controls.Cast<Control>().Single(match);
         }
 
-        private static void Press(Control control, Keys key)
-        {
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { new KeyEventArgs(key) });
-        }
-
         [Fact]
         public void Search_narrows_loads_more_and_adds_to_favorites()
         {
@@ -99,10 +92,10 @@ namespace Torsalix.Tests
                 Assert.Equal(new[] { "Sunny Echo 98.4", "Greece", "laiko,greek", "greek" }, results.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
 
                 results.Items[0].Selected = true;
-                Press(results, Keys.Return);
+                Helpers.Call(results, "OnKeyDown", new KeyEventArgs(Keys.Return));
                 Assert.Equal("Προστέθηκε: Sunny Echo 98.4", status.Text);
                 Assert.Equal("Sunny Echo 98.4", Station.Load(favorites).Single().Title);
-                Press(results, Keys.Return);
+                Helpers.Call(results, "OnKeyDown", new KeyEventArgs(Keys.Return));
                 Assert.Equal("Υπάρχει ήδη στη λίστα σου: Sunny Echo 98.4", status.Text);
             }
         }
@@ -121,7 +114,7 @@ namespace Torsalix.Tests
                 Assert.True(Helpers.Pump(() => status.Text == "Δεν έγινε σύνδεση στον κατάλογο. Κλικ εδώ για νέα δοκιμή."));
 
                 Helpers.StartDirectory(port);
-                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(status, new object[] { EventArgs.Empty });
+                Helpers.Call(status, "OnClick", EventArgs.Empty);
                 Assert.True(Helpers.Pump(() => status.Text == "100+ σταθμοί · Radio Browser"));
             }
         }
