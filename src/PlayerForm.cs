@@ -255,8 +255,18 @@ namespace Torsalix {
             // The top is clamped so the whole panel stays inside the working area.
             top = Math.Max(desktop.Top, Math.Min(top, desktop.Bottom - height));
             stationSearch = new StationSearchPopup(Width, height, AddStationFromSearch);
+            stationSearch.Closed += (s, e) => TakeBackFocus();
             stationSearch.Show(this, PointToClient(new Point(Left, top)));
             stationSearch.SetBounds(Left, top, Width, height);
+        }
+
+        // Mono leaves its keyboard focus on a closed popup or message box, and the keys never reach
+        // ProcessCmdKey, until a visible control of the player takes the focus back. Mono disables
+        // the player while a message box is open.
+        private void TakeBackFocus() { if (!ContainsFocus) (list.Visible ? (Control)list : volume).Focus(); }
+        protected override void OnEnabledChanged(EventArgs e) {
+            base.OnEnabledChanged(e);
+            if (Enabled && !shuttingDown) TakeBackFocus();
         }
 
         private void DismissStationSearch() {

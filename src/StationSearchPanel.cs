@@ -102,7 +102,9 @@ namespace Torsalix {
             close.Click += delegate { if (DismissRequested != null) DismissRequested(this, EventArgs.Empty); };
             results.MouseDoubleClick += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left && results.GetItemAt(e.X, e.Y) != null) AddSelected(); };
             results.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { AddSelected(); e.Handled = true; e.SuppressKeyPress = true; } };
-            foreach (Control i in new Control[] { nameBox, countryBox, genreBox, languageBox }) i.TextChanged += delegate { CriteriaChanged(); };
+            foreach (Control i in new Control[] { nameBox, genreBox, languageBox }) i.TextChanged += delegate { CriteriaChanged(); };
+            // Mono raises no TextChanged when a drop-down list's selection changes.
+            countryBox.SelectedIndexChanged += delegate { CriteriaChanged(); };
             // Fires once, 300 ms after the last edit, because each edit restarts the timer.
             debounce.Tick += async delegate { debounce.Stop(); await SearchAsync(false); };
             viewport.Tick += async delegate {

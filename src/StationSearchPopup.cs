@@ -55,6 +55,9 @@ namespace Torsalix
             // Searching runs only while the popup is open, and it stops here before the Closed
             // event reaches subscribers.
             panel.StopSearch();
+            // Mono hands the player its keys again only when the popup is dismissed by a click
+            // outside it or by its own Escape handling; after Close it goes on taking them all.
+            ProcessDialogKey(Keys.Escape);
             base.OnClosed(e);
         }
 
@@ -62,6 +65,16 @@ namespace Torsalix
         {
             if (key == Keys.Escape) { Close(); return true; }
             return base.ProcessCmdKey(ref m, key);
+        }
+
+        protected override bool ProcessDialogKey(Keys key)
+        {
+            // Mono hands the popup each key before the focused control, and the popup closes on
+            // the arrows, which move between its items, and on Enter, a click on the hosted panel.
+            // They are left to the panel's controls, but Enter on its close button, which Mono's
+            // button doesn't click.
+            if ((key >= Keys.Left && key <= Keys.Down) || (key == Keys.Return && !(panel.ActiveControl is Button))) return false;
+            return base.ProcessDialogKey(key);
         }
     }
 }

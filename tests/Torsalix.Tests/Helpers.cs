@@ -26,6 +26,19 @@ namespace Torsalix.Tests
             return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
         }
 
+        /// <summary>
+        /// A key as Mono's message loop hands it on: to the popup that the control is on, then to
+        /// the control's PreProcessMessage, then, unless one of them took it, to its KeyDown.
+        /// </summary>
+        public static void Press(Control control, Keys key)
+        {
+            Message message = Message.Create(control.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
+            Control popup = control;
+            while (popup != null && !(popup is ToolStripDropDown)) popup = popup.Parent;
+            if (popup != null && popup.PreProcessMessage(ref message)) return;
+            if (!control.PreProcessMessage(ref message)) Call(control, "OnKeyDown", new KeyEventArgs(key));
+        }
+
         public static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "torsalix-" + Guid.NewGuid().ToString("N"));

@@ -213,6 +213,42 @@ namespace Torsalix.Tests
         }
 
         [Fact]
+        public void After_the_search_or_a_message_box_a_player_control_has_the_keys_again()
+        {
+            Open(new Preferences(), "Alpha");
+            Environment.SetEnvironmentVariable("TORSALIX_DIRECTORY", Helpers.StartDirectory(Helpers.FreePort()));
+            Func<StationList> results = () =>
+            {
+                Helpers.Call(form, "ProcessCmdKey", new Message(), Keys.Control | Keys.F);
+                var found = ((ToolStripControlHost)Get<StationSearchPopup>(form, "stationSearch").Items[0]).Control.Controls.OfType<StationList>().Single();
+                Assert.True(Helpers.Pump(() => found.Items.Count > 0));
+                return found;
+            };
+            // Under Mono a popup that keeps the keyboard once closed takes every key from the player.
+            Action keysBack = () =>
+            {
+                Assert.True(List.Focused);
+                Assert.False((bool)typeof(ToolStrip).GetProperty("KeyboardActive", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Get<StationSearchPopup>(form, "stationSearch")));
+            };
+            // Escape with the result list focused, then the search again: the player stays open.
+            StationList first = results();
+            first.Focus();
+            Helpers.Press(first, Keys.Escape);
+            keysBack();
+            Helpers.Press(results(), Keys.Escape);
+            keysBack();
+
+            // In the compact view the list is hidden; the About box closes by itself.
+            Click("favorites");
+            var closer = new System.Windows.Forms.Timer { Interval = 300 };
+            closer.Tick += (s, e) => { closer.Stop(); Application.OpenForms.Cast<Form>().Single(f => f != form).Close(); };
+            closer.Start();
+            Click("settings");
+            Get<ContextMenuStrip>(form, "settingsMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Σχετικά με το Torsalix").PerformClick();
+            Assert.True(Get<VolumeControl>(form, "volume").Focused);
+        }
+
+        [Fact]
         public void Remove_takes_the_row_out_of_the_list_and_the_file()
         {
             Open(new Preferences(), "Alpha", "Beta", "Gamma");

@@ -84,18 +84,32 @@ namespace Torsalix.Tests
                 Assert.True(Helpers.Pump(() => status.Text == "130 σταθμοί · Radio Browser"));
                 Assert.Equal(130, results.Items.Cast<ListViewItem>().Select(i => ((Station)i.Tag).Source).Distinct().Count());
 
+                // The country alone starts a search, picked in its open list with Down and Enter.
+                var country = (ComboBox)Find(panel, c => c.AccessibleName == "Χώρα");
+                country.Focus();
+                country.DroppedDown = true;
+                Helpers.Press(country, Keys.Down);
+                Helpers.Press(country, Keys.Return);
+                Assert.True(popup.Visible);
+                Assert.False(country.DroppedDown);
+                Assert.True(Helpers.Pump(() => status.Text == "26 σταθμοί · Radio Browser"));
+
                 Find(panel, c => c.AccessibleName == "Όνομα σταθμού").Text = "echo";
                 Find(panel, c => c.AccessibleName == "Είδος μουσικής").Text = "laiko";
-                ((ComboBox)Find(panel, c => c.AccessibleName == "Χώρα")).SelectedIndex = 1;
                 Find(panel, c => c.AccessibleName == "Γλώσσα").Text = "Ελληνικά";
                 Assert.True(Helpers.Pump(() => status.Text == "1 σταθμοί · Radio Browser"));
                 Assert.Equal(new[] { "Sunny Echo 98.4", "Greece", "laiko,greek", "greek" }, results.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
 
+                // Enter on the selected result adds it, and the search stays open; the pointer
+                // over the popup selects its one item.
                 results.Items[0].Selected = true;
-                Helpers.Call(results, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                results.Focus();
+                popup.Items[0].Select();
+                Helpers.Press(results, Keys.Return);
                 Assert.Equal("Προστέθηκε: Sunny Echo 98.4", status.Text);
                 Assert.Equal("Sunny Echo 98.4", Station.Load(favorites).Single().Title);
-                Helpers.Call(results, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                Assert.True(popup.Visible);
+                Helpers.Press(results, Keys.Return);
                 Assert.Equal("Υπάρχει ήδη στη λίστα σου: Sunny Echo 98.4", status.Text);
             }
         }
