@@ -199,8 +199,9 @@ namespace Torsalix {
 
             long packedLocation = m.LParam.ToInt64();
             // lParam holds screen coordinates as two signed 16-bit halves. The short casts keep
-            // negative coordinates on monitors left of or above the primary one.
-            Point location = new Point(unchecked((short)packedLocation), unchecked((short)(packedLocation >> 16)));
+            // negative coordinates on monitors left of or above the primary one. Mono puts the
+            // position relative to the client area there, so under Mono the pointer is read.
+            Point location = Type.GetType("Mono.Runtime") != null ? Control.MousePosition : new Point(unchecked((short)packedLocation), unchecked((short)(packedLocation >> 16)));
             Control hovered = Control.FromChildHandle(WindowFromPoint(location));
             // Only messages over this form's client area count. Wheel input over another window,
             // or over an owned popup, is passed on.
@@ -702,6 +703,10 @@ namespace Torsalix {
             if (keyData == Keys.Escape && !settings.Compact) { ToggleMode(); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
+
+        // Mono clicks the focused button when Space comes up, although ProcessCmdKey took it when
+        // it went down; Windows clicks a button only after it saw the press.
+        protected override void OnKeyUp(KeyEventArgs e) { if (e.KeyCode == Keys.Space && !(ActiveControl is ComboBox)) e.Handled = true; base.OnKeyUp(e); }
 
         /// <summary>
         /// The setting is changed first and set back if the engine fails. loudnessChanging blocks

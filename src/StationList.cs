@@ -29,6 +29,16 @@ namespace Torsalix
             Columns.Add("Γλώσσα");
         }
 
+        /// <summary>
+        /// Windows asks ProcessCmdKey first, and so does this. Mono's ListView acts on its
+        /// navigation keys before that, so Space would select the row with the focus rectangle
+        /// instead of the one that the player selected in code.
+        /// </summary>
+        public override bool PreProcessMessage(ref Message msg)
+        {
+            return (msg.Msg == 0x100 && ProcessCmdKey(ref msg, (Keys)msg.WParam.ToInt32() | ModifierKeys)) || base.PreProcessMessage(ref msg);
+        }
+
         protected override void OnDrawColumnHeader(DrawListViewColumnHeaderEventArgs e)
         {
             using (var background = new SolidBrush(Skin.ColumnBackground)) e.Graphics.FillRectangle(background, e.Bounds);

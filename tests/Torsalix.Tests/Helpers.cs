@@ -27,16 +27,20 @@ namespace Torsalix.Tests
         }
 
         /// <summary>
-        /// A key as Mono's message loop hands it on: to the popup that the control is on, then to
-        /// the control's PreProcessMessage, then, unless one of them took it, to its KeyDown.
+        /// A key going down and coming up as Mono's message loop hands each on: to the popup that
+        /// the control is on, then to the control's PreProcessMessage, then, unless one of them
+        /// took it, to its WndProc.
         /// </summary>
         public static void Press(Control control, Keys key)
         {
-            Message message = Message.Create(control.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
-            Control popup = control;
-            while (popup != null && !(popup is ToolStripDropDown)) popup = popup.Parent;
-            if (popup != null && popup.PreProcessMessage(ref message)) return;
-            if (!control.PreProcessMessage(ref message)) Call(control, "OnKeyDown", new KeyEventArgs(key));
+            foreach (int type in new[] { 0x100, 0x101 })
+            {
+                Message message = Message.Create(control.Handle, type, (IntPtr)key, IntPtr.Zero);
+                Control popup = control;
+                while (popup != null && !(popup is ToolStripDropDown)) popup = popup.Parent;
+                if (popup != null && popup.PreProcessMessage(ref message)) continue;
+                if (!control.PreProcessMessage(ref message)) Call(control, "WndProc", message);
+            }
         }
 
         public static string TempFolder()

@@ -99,12 +99,24 @@ namespace Torsalix.Tests
         [Fact]
         public void Pause_resume_and_stop()
         {
-            Open(new Preferences(), "Alpha");
-            Click("play");
+            // Space plays the row that the start selected, not the row that the list has the
+            // focus on.
+            Open(new Preferences { LastSource = Source("Gamma") }, "Alpha", "Beta", "Gamma");
+            Assert.True(Live("Gamma"));
+            Helpers.Press(List, Keys.S);
+            Helpers.Press(List, Keys.Space);
+            Assert.True(Live("Gamma"));
+            Assert.Equal(2, List.SelectedIndices[0]);
+
+            // After a click gave a button the focus, Space only pauses and resumes.
+            MetalButton next = Get<Dictionary<string, MetalButton>>(form, "buttons")["next"];
+            next.Focus();
+            next.PerformClick();
             Assert.True(Live("Alpha"));
-            Click("play");
+            Helpers.Press(next, Keys.Space);
             Assert.True(Helpers.Pump(() => Message == "Παύση" && Audio.State == 4));
             Assert.True(Helpers.Pump(() => Level == 0));
+            Assert.Equal("Alpha", Current);
             Click("play");
             Assert.True(Live("Alpha"));
             Click("stop");
@@ -141,6 +153,15 @@ namespace Torsalix.Tests
             Assert.True(Helpers.Pump(() => Level == 0 && Audio.State == 3));
             Click("mute");
             Assert.True(Helpers.Pump(() => Level > 0));
+
+            // A wheel notch over the spectrum, the window away from 0,0. Mono gives the position
+            // in the client area, where Windows gives it on the screen.
+            form.Location = new System.Drawing.Point(300, 200);
+            var spectrum = new System.Drawing.Point(275, 345);
+            Cursor.Position = form.PointToScreen(spectrum);
+            var wheel = System.Windows.Forms.Message.Create(form.Handle, 0x020A, (IntPtr)(120 << 16), (IntPtr)(spectrum.Y << 16 | spectrum.X));
+            Assert.True(form.PreFilterMessage(ref wheel));
+            Assert.Equal(25, Settings.Volume);
         }
 
         [Fact]
