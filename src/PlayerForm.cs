@@ -506,12 +506,14 @@ namespace Torsalix {
             if (switching) return;
             bool shouldPause = !paused;
             // Pause does not take a new version. It reads the current one so that a start or stop
-            // issued while it waits for the semaphore cancels it.
+            // issued while it waits for the semaphore cancels it, and one issued while the engine
+            // pauses keeps the state that it set.
             int version = commandVersion;
             await audioCommands.WaitAsync();
             try {
                 if (version != commandVersion) return;
                 await Task.Run(() => audio.Pause(shouldPause));
+                if (version != commandVersion) return;
                 paused = shouldPause;
                 buttons["play"].Symbol = paused ? "play" : "pause";
                 buttons["play"].Invalidate();
