@@ -590,9 +590,9 @@ namespace Torsalix {
                 using (var table = new HatchBrush(HatchStyle.SmallCheckerBoard, Skin.ListBackground(false, true), Skin.ListBackground(false, false))) g.FillRectangle(table, 7, 30, 535, 252);
                 g.DrawRectangle(Pens.DimGray, 7, 30, 535, 252);
                 string status = message == "LIVE" ? "Σύνδεση: LIVE" : message;
-                using (var status_brush = new SolidBrush(Skin.StatusText)) {
-                    DrawText(g, status, smallFont, status_brush, new RectangleF(9, 294, 157, 19));
-                    DrawText(g, "Σταθμοί: " + list.Items.Count + " / " + stations.Count, smallFont, status_brush, new RectangleF(404, 294, 136, 19));
+                using (var statusBrush = new SolidBrush(Skin.StatusText)) {
+                    DrawText(g, status, smallFont, statusBrush, new RectangleF(9, 294, 157, 19));
+                    DrawText(g, "Σταθμοί: " + list.Items.Count + " / " + stations.Count, smallFont, statusBrush, new RectangleF(404, 294, 136, 19));
                 }
             }
 
@@ -601,8 +601,8 @@ namespace Torsalix {
             Point[] grooveShape = { new Point(3, panel + 44), new Point(190, panel + 44), new Point(214, panel + 69), new Point(336, panel + 69), new Point(362, panel + 44), new Point(547, panel + 44) };
             using (var shadow = new Pen(Skin.Shade(26, 26, 23), 5f)) g.DrawLines(shadow, grooveShape);
             using (var groove = new Pen(Skin.Shade(166, 153, 122), 2f)) g.DrawLines(groove, grooveShape);
-            Point[] groove_highlight = grooveShape.Select(p => new Point(p.X, p.Y + 3)).ToArray();
-            using (var highlight = new Pen(Skin.Shade(199, 195, 174))) g.DrawLines(highlight, groove_highlight);
+            Point[] grooveHighlight = grooveShape.Select(p => new Point(p.X, p.Y + 3)).ToArray();
+            using (var highlight = new Pen(Skin.Shade(199, 195, 174))) g.DrawLines(highlight, grooveHighlight);
             g.FillRectangle(Brushes.Black, 216, panel + 9, 119, 51);
             for (int i = 0; i < bars.Length; i++) {
                 // A bar value of 1 fills 12 dots spaced 3 design units apart. Dots 0–7 are green,
@@ -626,7 +626,7 @@ namespace Torsalix {
             else if (!desiredPlaying) display = (message == "Διακοπή" ? "STOP · " : "OFFLINE · ") + current.Title;
             else if (paused) display = "PAUSE · " + current.Title;
             else display = (message == "LIVE" ? "► " : "… ") + (String.IsNullOrWhiteSpace(track) ? current.Title : track);
-            using (var red = new SolidBrush(Skin.Accent)) {
+            using (var ledBrush = new SolidBrush(Skin.Accent)) {
                 RectangleF bounds = new RectangleF(375, panel + 54, 162, 18);
                 // The clip is saved and restored so the scrolling text cannot spill outside the
                 // LED window and later drawing is not clipped.
@@ -637,16 +637,16 @@ namespace Torsalix {
                 using (var centered = new StringFormat { LineAlignment = StringAlignment.Center, FormatFlags = StringFormatFlags.NoWrap }) {
                     if (width <= bounds.Width) {
                         centered.Alignment = StringAlignment.Center;
-                        g.DrawString(display, ledFont, red, textRect, centered);
+                        g.DrawString(display, ledFont, ledBrush, textRect, centered);
                     } else {
                         // The scroll offset stays at 0 for the first 35 units of each cycle, about
                         // 58 ticks or 2.3 s, then moves 0.6 units per tick. For text 200 units
                         // wide, one cycle is 270 units, or 450 ticks (18 s).
                         float offset = Math.Max(0, ((tick * 0.6f) % (width + 70)) - 35);
-                        g.DrawString(display, ledFont, red, new RectangleF(bounds.X - offset, textRect.Y, width + 1, bounds.Height), centered);
+                        g.DrawString(display, ledFont, ledBrush, new RectangleF(bounds.X - offset, textRect.Y, width + 1, bounds.Height), centered);
                         // A second copy follows 70 units behind the first so the text seems to
                         // wrap around.
-                        if (offset > 0) g.DrawString(display, ledFont, red, new RectangleF(bounds.X - offset + width + 70, textRect.Y, width + 1, bounds.Height), centered);
+                        if (offset > 0) g.DrawString(display, ledFont, ledBrush, new RectangleF(bounds.X - offset + width + 70, textRect.Y, width + 1, bounds.Height), centered);
                     }
                 }
                 g.Restore(previousClip);

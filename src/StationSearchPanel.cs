@@ -91,8 +91,8 @@ namespace Torsalix {
             results.HeaderStyle = ColumnHeaderStyle.Nonclickable;
             // Each column's index is found by looking up its width, so these widths must stay
             // distinct.
-            foreach (int width_ in new[] { 233, 83, 102, 86 })
-                results.Columns[Array.IndexOf(new[] { 233, 83, 102, 86 }, width_)].Width = S(width_);
+            foreach (int columnWidth in new[] { 233, 83, 102, 86 })
+                results.Columns[Array.IndexOf(new[] { 233, 83, 102, 86 }, columnWidth)].Width = S(columnWidth);
             // The 1 px wide image list only sets the row height to S(22).
             results.SmallImageList = new ImageList { ImageSize = new Size(1, S(22)) };
             status.Bounds = new Rectangle(S(12), height - S(34), width - S(24), S(29));
@@ -102,7 +102,7 @@ namespace Torsalix {
             close.Click += delegate { if (DismissRequested != null) DismissRequested(this, EventArgs.Empty); };
             results.MouseDoubleClick += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left && results.GetItemAt(e.X, e.Y) != null) AddSelected(); };
             results.KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.Return) { AddSelected(); e.Handled = true; e.SuppressKeyPress = true; } };
-            foreach (Control i in new Control[] { nameBox, genreBox, languageBox }) i.TextChanged += delegate { CriteriaChanged(); };
+            foreach (Control box in new Control[] { nameBox, genreBox, languageBox }) box.TextChanged += delegate { CriteriaChanged(); };
             // Mono raises no TextChanged when a drop-down list's selection changes.
             countryBox.SelectedIndexChanged += delegate { CriteriaChanged(); };
             // Fires once, 300 ms after the last edit, because each edit restarts the timer.
