@@ -186,8 +186,7 @@ namespace Torsalix {
         }
 
         private void UpdateVolumeDescription() {
-            string value = "Ένταση: " + volume.Value + "% — ροδέλα πάνω / κάτω";
-            volume.AccessibleName = value;
+            volume.AccessibleName = "Ένταση: " + volume.Value + "% — ροδέλα πάνω / κάτω";
         }
 
         public bool PreFilterMessage(ref Message m) {
@@ -327,8 +326,7 @@ namespace Torsalix {
 
         private void UpdateOnTopButton() {
             buttons["pin"].Active = settings.AlwaysOnTop;
-            string name = "Πάντα στο προσκήνιο: " + (settings.AlwaysOnTop ? "ενεργό" : "ανενεργό");
-            buttons["pin"].AccessibleName = name; buttons["pin"].Invalidate();
+            buttons["pin"].AccessibleName = "Πάντα στο προσκήνιο: " + (settings.AlwaysOnTop ? "ενεργό" : "ανενεργό"); buttons["pin"].Invalidate();
         }
         private void OpenWebsite() { try { Process.Start(new ProcessStartInfo("https://torsalix.example/") { UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show(this, "Δεν ήταν δυνατό να ανοίξει το torsalix.example.\r\n\r\n" + ex.Message, "Torsalix", MessageBoxButtons.OK, MessageBoxIcon.Information); } }
 
@@ -389,8 +387,7 @@ namespace Torsalix {
             filter.Font = new Font("Tahoma", 10.5f * factorY, FontStyle.Regular, GraphicsUnit.Pixel);
             if (!ReferenceEquals(oldFilterFont, Control.DefaultFont)) oldFilterFont.Dispose();
             buttons["favorites"].Active = !settings.Compact;
-            string action = (settings.Compact ? "Άνοιγμα" : "Κλείσιμο") + " λίστας σταθμών (F2)";
-            buttons["favorites"].AccessibleName = action;
+            buttons["favorites"].AccessibleName = (settings.Compact ? "Άνοιγμα" : "Κλείσιμο") + " λίστας σταθμών (F2)";
             UpdateOnTopButton();
             ResumeLayout();
             Invalidate(true);
