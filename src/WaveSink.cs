@@ -145,11 +145,11 @@ namespace Torsalix
         {
             lock (gate)
             {
-                float[] result = new float[1024];
+                float[] result = new float[signal.Length];
                 // Oldest sample first. Returns all zeros when nothing was written in the last 500
                 // ms, so the display falls to zero after a stop or pause.
                 if ((DateTime.UtcNow - lastSignal).TotalMilliseconds < 500)
-                    for (int i = 0; i < 1024; i++) result[i] = signal[(signalIndex + i) % 1024];
+                    for (int i = 0; i < signal.Length; i++) result[i] = signal[(signalIndex + i) % signal.Length];
                 return result;
             }
         }
